@@ -14,7 +14,8 @@ public enum EvaluationDocumentType
     Excel,
     PowerPoint,
     Pdf,
-    Text
+    Text,
+    Slide, Spreadsheet, Document, Video
 }
 
 /// <summary>評価の詳細度。</summary>
@@ -25,7 +26,7 @@ public enum EvaluationDepth
     /// <summary>標準: 推奨5項目 + 重大指摘。</summary>
     Standard,
     /// <summary>詳細: 全項目 + 業界ガイドライン整合性。</summary>
-    Detailed
+    Thorough
 }
 
 /// <summary>評価グレード（総合スコアに応じた相対評価）。</summary>

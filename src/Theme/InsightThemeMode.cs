@@ -1,0 +1,8 @@
+namespace QuadeNo.Theme;
+
+/// <summary>UI テーマのモード。</summary>
+public enum InsightThemeMode
+{
+    Light,
+    Dark
+}
