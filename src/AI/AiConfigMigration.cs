@@ -177,7 +177,7 @@ namespace QuadeNo.AI
         /// Each product gets its own folder under the roaming AppData folder, so markers and
         /// settings never collide between products.
         /// </summary>
-        private static string GetConfigDir(string productCode) =>
+        internal static string GetConfigDir(string productCode) =>
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
                 "JalneDor", productCode);
 

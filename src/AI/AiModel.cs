@@ -15,7 +15,7 @@ public sealed class AiModel
     [JsonConverter(typeof(JsonStringEnumConverter<AiProviderType>))]
     public AiProviderType Provider { get; init; }
 
-    public string Family { get; init; } = "";  // "claude-4", "gpt-4o", "gemini-2"
+    public string Family { get; init; } = "";  // "haiku" / "sonnet" / "opus", "gpt-4o", "gemini-2"
 
     // Cost per 1,000,000 tokens (industry standard)
     public decimal InputCostPer1M { get; init; }

@@ -13,7 +13,7 @@ namespace QuadeNo.AI.Providers;
 /// <summary>Google Gemini プロバイダー。</summary>
 public sealed class GeminiProvider : IAiProvider
 {
-    private const string BaseUrl = "https://generativelanguage.googleapis.com/v1beta";
+    private static readonly string BaseUrl = Environment.GetEnvironmentVariable("GEMINI_BASE_URL") ?? "https://generativelanguage.googleapis.com/v1beta";
     /// <summary>
     /// One static client is shared by all instances, so every request uses the same 3-minute
     /// timeout.
@@ -241,12 +241,12 @@ public sealed class GeminiProvider : IAiProvider
         var responseBody = await response.Content.ReadAsStringAsync(ct);
         if (!response.IsSuccessStatusCode)
         {
-            var msg = $"Gemini API エラー ({response.StatusCode})";
+            var msg = $"Gemini API エラー ({(int)response.StatusCode})";
             try
             {
                 using var doc = JsonDocument.Parse(responseBody);
                 if (doc.RootElement.TryGetProperty("error", out var err) && err.TryGetProperty("message", out var em))
-                    msg = "Gemini API エラー: " + em.GetString();
+                    msg = $"Gemini API エラー ({(int)response.StatusCode}): " + em.GetString();
             }
             catch { /* 既定メッセージ */ }
             throw new HttpRequestException(msg);

@@ -16,7 +16,7 @@ public sealed class OpenAiProvider : IAiProvider
     private static readonly HttpClient SharedHttpClient = new() { Timeout = TimeSpan.FromMinutes(3) };
 
     private string _apiKey = "";
-    private string _baseUrl = "https://api.openai.com/v1";
+    private string _baseUrl = Environment.GetEnvironmentVariable("OPENAI_BASE_URL") ?? "https://api.openai.com/v1";
 
     public AiProviderType ProviderType => AiProviderType.OpenAi;
     public bool IsConfigured => !string.IsNullOrEmpty(_apiKey);
@@ -263,7 +263,7 @@ public sealed class OpenAiProvider : IAiProvider
 
         if (!response.IsSuccessStatusCode)
         {
-            var errorMsg = $"OpenAI API エラー ({response.StatusCode})";
+            var errorMsg = $"OpenAI API エラー ({(int)response.StatusCode})";
             // If the error body is not JSON or lacks error.message, the message keeps only the
             // status code.
             try
@@ -271,7 +271,7 @@ public sealed class OpenAiProvider : IAiProvider
                 using var doc = JsonDocument.Parse(responseBody);
                 if (doc.RootElement.TryGetProperty("error", out var error) &&
                     error.TryGetProperty("message", out var msg))
-                    errorMsg = $"OpenAI API エラー: {msg.GetString()}";
+                    errorMsg = $"OpenAI API エラー ({(int)response.StatusCode}): {msg.GetString()}";
             }
             catch { }
             throw new HttpRequestException(errorMsg);
