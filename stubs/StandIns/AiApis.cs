@@ -14,7 +14,8 @@ public static class AiApis
     {
         app.MapPost("/v1/messages", Anthropic);
         app.MapPost("/v1/chat/completions", OpenAi);
-        app.MapPost("/v1beta/models/{modelAction}", Gemini);
+        app.MapPost("/v1beta/models/{modelAction}", (HttpRequest request, string modelAction)
+            => modelAction.EndsWith(":predict") ? ImageApis.Imagen(request) : Gemini(request, modelAction));
     }
 
     /// <summary>What the stand-in model answers: text, or one tool call.</summary>

@@ -11,6 +11,7 @@ public static class StandInApp
         builder.Logging.ClearProviders();
         var app = builder.Build();
         AiApis.Map(app);
+        ImageApis.Map(app);
         return app;
     }
 }

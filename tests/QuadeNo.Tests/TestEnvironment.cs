@@ -22,6 +22,7 @@ internal static class TestEnvironment
         Directory.CreateDirectory(Path.Combine(Root, "tmp"));
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
         Environment.SetEnvironmentVariable("TMPDIR", Path.Combine(Root, "tmp"));
+        Environment.SetEnvironmentVariable("ANTHROPIC_API_KEY", null);
 
         var app = StandIns.StandInApp.Create(["--urls", "http://127.0.0.1:0"]);
         app.StartAsync().GetAwaiter().GetResult();
