@@ -100,6 +100,10 @@ public enum ActivationResultCode
     QuotaExceeded    = 7,
     ActivationMissing = 8,
     NetworkError     = 9,
+    /// <summary>起動時の照合に成功した (オンライン、またはオフライン猶予内のキャッシュ)。</summary>
+    OK               = 10,
+    /// <summary>照合するものがない (ライセンスサーバ未設定、またはキー未登録)。</summary>
+    NotConfigured    = 11,
     Unknown          = 99,
 }
 

@@ -12,6 +12,7 @@ public static class StandInApp
         var app = builder.Build();
         AiApis.Map(app);
         ImageApis.Map(app);
+        LicenseServer.Map(app);
         return app;
     }
 }
