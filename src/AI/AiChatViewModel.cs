@@ -86,8 +86,8 @@ public class AiChatViewModel : AiPanelViewModelBase, IDisposable
         _artifactManager = new ArtifactManager(options.ProductCode, options.ProductName);
 
         // Commands
-        ExecutePromptCommand = new AsyncRelayCommand(ExecuteFromInputAsync,
-            () => !IsSending && !string.IsNullOrWhiteSpace(InputText) && (HasApiKey || IsImageMode));
+        ExecutePromptCommand = new AsyncRelayCommand(ExecuteSelectedPromptAsync,
+            () => !IsSending && !string.IsNullOrWhiteSpace(SelectedPromptId) && (HasApiKey || IsImageMode));
         ExecuteFromInputCommand = new AsyncRelayCommand(ExecuteFromInputAsync,
             () => !IsSending && !string.IsNullOrWhiteSpace(InputText) && (HasApiKey || IsImageMode));
         CancelExecutingCommand = new RelayCommand(CancelProcessing, () => IsSending);

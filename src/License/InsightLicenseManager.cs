@@ -82,7 +82,7 @@ public class InsightLicenseManager
         var cached = _activation?.CachedActivation;
         if (cached != null && cached.LicenseKey == stored.Key && DeviceActivationCache.IsWithinGrace(cached))
             return Verified(stored.Key, stored.Email, cached.Plan, cached.ExpiresAt);
-        return new LicenseInfo { ProductCode = _productCode, Key = stored.Key, Email = stored.Email };
+        return new LicenseInfo { ProductCode = _productCode, Key = stored.Key, Email = stored.Email ?? "" };
     }
 
     private LicenseInfo Verified(string key, string? email, string? plan, DateTime? expiresAt) => new()
@@ -90,7 +90,7 @@ public class InsightLicenseManager
         IsValid = true,
         ProductCode = _productCode,
         Key = key,
-        Email = email,
+        Email = email ?? "",
         Plan = Enum.TryParse<PlanCode>(plan, true, out var code) ? code : PlanCode.Free,
         ExpiresAt = expiresAt,
     };
