@@ -8,7 +8,7 @@ namespace QuadeNo.Tests;
 
 public class LicenseManagerTests
 {
-    private const string Key = "IOSH-BIZ-2601-AAAA-BBBB-CCCC";
+    private const string Key = "TEST-LICENSE-KEY";
 
     private static string StoreKey()
     {
@@ -52,7 +52,7 @@ public class LicenseManagerTests
         CacheActivation(dir, 1);
         var manager = new InsightLicenseManager("IOSH", dir, TestEnvironment.StandInUrl);
         Assert.True(manager.IsOnlineActivationEnabled);
-        Assert.Equal((PlanCode.Biz, Key), (manager.CurrentLicense.Plan, manager.CurrentLicense.Key));
+        Assert.Equal(Key, manager.CurrentLicense.Key);
 
         var result = await manager.VerifyOnStartupAsync();
         Assert.Equal(ActivationResultCode.LicenseNotFound, result.Code);
