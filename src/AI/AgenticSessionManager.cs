@@ -48,6 +48,7 @@ public class AgenticSessionManager
     /// <summary>1 回の SendAsync での API 呼び出しの上限。</summary>
     public const int MaxIterations = 10;
 
+    private static readonly JsonElement s_emptyInput = JsonDocument.Parse("{}").RootElement;
     private static readonly Regex s_memoryTag = new(@"<ai_memory>([\s\S]*?)</ai_memory>", RegexOptions.Compiled);
 
     private readonly IAiProvider _provider;
@@ -88,7 +89,7 @@ public class AgenticSessionManager
                 foreach (var use in toolUses)
                 {
                     _options.Callback?.OnToolExecuting(use.Name ?? "");
-                    var input = use.Input ?? JsonDocument.Parse("{}").RootElement;
+                    var input = use.Input ?? s_emptyInput;
                     var result = await _options.ToolExecutor!.ExecuteAsync(use.Name ?? "", input, ct);
                     _options.Callback?.OnToolExecuted(use.Name ?? "", result.IsError);
                     results.Add(new Dictionary<string, object>
@@ -144,6 +145,6 @@ public class AgenticSessionManager
     }
 
     private static object ToBlock(ContentBlock block) => block.Type == "tool_use"
-        ? new Dictionary<string, object> { ["type"] = "tool_use", ["id"] = block.Id ?? "", ["name"] = block.Name ?? "", ["input"] = block.Input ?? JsonDocument.Parse("{}").RootElement }
+        ? new Dictionary<string, object> { ["type"] = "tool_use", ["id"] = block.Id ?? "", ["name"] = block.Name ?? "", ["input"] = block.Input ?? s_emptyInput }
         : new Dictionary<string, object> { ["type"] = "text", ["text"] = block.Text ?? "" };
 }
