@@ -970,9 +970,13 @@ public class AiChatViewModel : AiPanelViewModelBase, IDisposable
         var theme = Theme.InsightTheme.Create(Theme.InsightThemeMode.Light);
         string lang = _options.GetLanguage() == "EN" ? "en" : "ja";
         _aiService.ShowSettingsDialog(win, theme, _options.ProductName, lang);
-        // The key may have changed in the dialog, so bindings on HasApiKey are refreshed after it
-        // closes.
+        // The key, provider and model may have changed in the dialog, so after it closes the model
+        // selection falls back to the service's current model and the bindings are refreshed.
+        _selectedModelId = "";
         OnPropertyChanged(nameof(HasApiKey));
+        OnPropertyChanged(nameof(SelectedModelId));
+        OnPropertyChanged(nameof(CurrentModelDisplay));
+        OnPropertyChanged(nameof(ActiveModelDisplay));
     }
 
     private void ClearChat()

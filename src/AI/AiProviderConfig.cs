@@ -20,10 +20,9 @@ public class AiProviderConfig
     /// <summary>プロバイダー別の API キー（キーは "claude" / "openai" / "gemini"）。</summary>
     public Dictionary<string, string> ApiKeys { get; set; } = [];
 
-    /// <summary>プロバイダーの API キー。Claude は旧形式の ApiKey にフォールバックする。</summary>
+    /// <summary>プロバイダーの API キー（プロバイダー別の枠だけを見る）。</summary>
     public string? GetApiKey(AiProviderType provider)
-        => ApiKeys.TryGetValue(KeyName(provider), out var key) && !string.IsNullOrEmpty(key) ? key
-            : provider == AiProviderType.Claude ? ApiKey : null;
+        => ApiKeys.TryGetValue(KeyName(provider), out var key) && !string.IsNullOrEmpty(key) ? key : null;
 
     public void SetApiKey(AiProviderType provider, string apiKey) => ApiKeys[KeyName(provider)] = apiKey;
 

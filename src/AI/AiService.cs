@@ -25,12 +25,16 @@ public sealed partial class AiService : IDisposable
     public string CurrentModel => Provider.CurrentModel;
     public AiModel? CurrentModelInfo => AiModelRegistry.GetModel(CurrentModel);
 
-    /// <summary>モデルを切り替える。別プロバイダーのモデルならプロバイダーも切り替える（設定は保存しない）。</summary>
+    /// <summary>
+    /// モデルを切り替える。別プロバイダーのモデルならプロバイダーも切り替える（設定は保存しない）。
+    /// そのプロバイダーの API キーが設定にない場合は、プロバイダーもモデルも変えない。
+    /// </summary>
     public void SetModel(string modelId)
     {
         var model = AiModelRegistry.GetModel(modelId);
         if (model != null && model.Provider != Provider.ProviderType)
         {
+            if (string.IsNullOrEmpty(Config.GetApiKey(model.Provider))) return;
             (Provider as IDisposable)?.Dispose();
             Provider = CreateProvider(model.Provider, modelId);
         }

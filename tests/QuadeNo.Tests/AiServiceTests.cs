@@ -11,6 +11,7 @@ public class AiServiceTests
     {
         var config = new AiProviderConfig { Provider = "OpenAI", ModelId = "gpt-4o-mini" };
         config.SetApiKey(AiProviderType.OpenAi, "sk-test");
+        config.SetApiKey(AiProviderType.Gemini, "AIza-test");
         config.Save("SVC1");
 
         using var service = new AiService("SVC1");
@@ -18,10 +19,14 @@ public class AiServiceTests
         Assert.True(service.IsConfigured);
         Assert.Equal("GPT-4o Mini", service.CurrentModelInfo!.Label);
 
+        service.SetModel(AiPersona.FindById("megumi")!.ModelId);
+        Assert.IsType<OpenAiProvider>(service.Provider);
+        Assert.Equal("gpt-4o-mini", service.CurrentModel);
+
         service.SetModel("gemini-2.0-flash");
         Assert.IsType<GeminiProvider>(service.Provider);
         Assert.Equal("gemini-2.0-flash", service.CurrentModel);
-        Assert.False(service.IsConfigured);
+        Assert.True(service.IsConfigured);
     }
 
     private sealed class PriceTool : IToolExecutor

@@ -22,6 +22,14 @@ public class AiConfigMigrationTests
         Assert.Equal("sk-ant-legacy", config.GetApiKey(AiProviderType.Claude));
         Assert.Null(config.GetApiKey(AiProviderType.OpenAi));
 
+        config.SetApiKey(AiProviderType.Claude, "");
+        config.Save("MIG1");
+        using (var service = new AiService("MIG1"))
+        {
+            Assert.Null(service.Config.GetApiKey(AiProviderType.Claude));
+            Assert.False(service.IsConfigured);
+        }
+
         File.Delete(Path.Combine(dir, "ai_provider.json"));
         Assert.False(AiConfigMigration.MigrateIfNeeded("MIG1"));
         Assert.False(File.Exists(Path.Combine(dir, "ai_provider.json")));
@@ -43,7 +51,7 @@ public class AiConfigMigrationTests
     }
 
     [Fact]
-    public void ConfigKeepsPerProviderKeysAndFallsBackToTheLegacyKey()
+    public void ConfigKeepsPerProviderKeysAndNotTheLegacyKey()
     {
         var config = new AiProviderConfig { Provider = "openai", ModelId = "gpt-4o", ApiKey = "sk-ant-old" };
         config.SetApiKey(AiProviderType.OpenAi, "sk-new");
@@ -52,7 +60,7 @@ public class AiConfigMigrationTests
         var loaded = AiProviderConfig.Load("CFG1");
         Assert.Equal(("openai", "gpt-4o"), (loaded.Provider, loaded.ModelId));
         Assert.Equal("sk-new", loaded.GetApiKey(AiProviderType.OpenAi));
-        Assert.Equal("sk-ant-old", loaded.GetApiKey(AiProviderType.Claude));
+        Assert.Null(loaded.GetApiKey(AiProviderType.Claude));
 
         File.WriteAllText(Path.Combine(ConfigDir("CFG1"), "ai_provider.json"), "{ broken");
         Assert.Null(AiProviderConfig.Load("CFG1").ModelId);

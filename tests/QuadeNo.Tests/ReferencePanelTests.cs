@@ -80,9 +80,11 @@ public class ReferencePanelViewModelTests
         Assert.Equal([Path.Combine(root, "set", "c.pdf")], vm.CheckedFilePaths);
 
         vm.RenameNode(set, "renamed");
-        vm.NotifyCheckedChanged();
         Assert.Equal([Path.Combine(root, "renamed", "c.pdf")], vm.CheckedFilePaths);
         Assert.Null(vm.RootNodes[0].IsChecked);
+
+        vm.DeleteNode(vm.RootNodes[0].Children.Single(n => n.Name == "c.pdf"));
+        Assert.Empty(vm.CheckedFilePaths);
     }
 
     [Fact]

@@ -134,7 +134,8 @@ namespace QuadeNo.UI.Reference
                 if (file.IsChecked == true) _checkedPaths.Add(file.FullPath!);
                 else _checkedPaths.Remove(file.FullPath!);
             }
-            CheckedFilePaths = _checkedPaths.Where(File.Exists).Order(StringComparer.Ordinal).ToList();
+            _checkedPaths.RemoveWhere(p => !File.Exists(p));
+            CheckedFilePaths = _checkedPaths.Order(StringComparer.Ordinal).ToList();
             OnPropertyChanged(nameof(CheckedFilePaths));
         }
 
@@ -153,6 +154,7 @@ namespace QuadeNo.UI.Reference
                 foreach (var node in Build(_referencesDirectory, null)) RootNodes.Add(node);
             }
             OnPropertyChanged(nameof(MaterialCountText));
+            NotifyCheckedChanged();
         }
 
         private List<ReferenceTreeNode> Build(string dir, ReferenceTreeNode? parent)
