@@ -32,7 +32,8 @@ public class InsightLicenseManager
 
     /// <summary>
     /// 登録済みキーをライセンスサーバで照合する。成功（オンライン、またはオフライン猶予内のキャッシュ）は OK、
-    /// 照合するものがなければ NotConfigured、それ以外（拒否・通信エラー）はサーバの結果をそのまま返す。
+    /// 照合するものがなければ NotConfigured、それ以外（拒否・通信エラー）はサーバの結果をそのまま返し、
+    /// 現在のライセンスは登録済みキーの未照合の状態（Free・無効）に戻す。
     /// </summary>
     public async Task<ActivationResult> VerifyOnStartupAsync(CancellationToken ct = default)
     {
@@ -41,7 +42,11 @@ public class InsightLicenseManager
             return new ActivationResult { Code = ActivationResultCode.NotConfigured };
 
         var result = await _activation.VerifyOrHeartbeatAsync(license.Key, ct).ConfigureAwait(false);
-        if (!result.IsSuccess) return result;
+        if (!result.IsSuccess)
+        {
+            CurrentLicense = new LicenseInfo { ProductCode = _productCode, Key = license.Key, Email = license.Email };
+            return result;
+        }
 
         CurrentLicense = Verified(license.Key, license.Email, result.Plan, result.ExpiresAt);
         return new ActivationResult

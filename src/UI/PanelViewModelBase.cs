@@ -46,9 +46,12 @@ public abstract class PanelViewModelBase : INotifyPropertyChanged
 
     public PanelDefinition Definition { get; }
 
-    /// <summary>ライセンスマネージャーがない場合、または現在のプランが必要な機能を持つ場合に true。</summary>
-    public bool IsAvailable => _licenseManager == null || Definition.Feature == null
-        || Definition.Feature(_licenseManager.CurrentLicense.Plan);
+    /// <summary>
+    /// 必要な機能がない場合、または現在のプランが必要な機能を持つ場合に true。
+    /// ライセンスマネージャーがなければ Free プランとして判定する。
+    /// </summary>
+    public bool IsAvailable => Definition.Feature == null
+        || Definition.Feature(_licenseManager?.CurrentLicense.Plan ?? PlanCode.Free);
 
     public bool IsOpen
     {

@@ -56,6 +56,7 @@ public class LicenseManagerTests
 
         var result = await manager.VerifyOnStartupAsync();
         Assert.Equal(ActivationResultCode.LicenseNotFound, result.Code);
+        Assert.Equal((Key, PlanCode.Free, false), (manager.CurrentLicense.Key, manager.CurrentLicense.Plan, manager.CurrentLicense.IsValid));
 
         manager.Deactivate();
         Assert.Null(manager.CurrentLicense.Key);

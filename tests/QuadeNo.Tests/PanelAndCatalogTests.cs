@@ -38,6 +38,9 @@ public class PanelViewModelBaseTests
         python.Open();
         python.Toggle();
         Assert.False(python.IsOpen);
+        var withoutManager = new Panel(python.Definition);
+        withoutManager.Open();
+        Assert.False(withoutManager.IsOpen);
 
         var ai = new Panel(InsightIcons.Panels.AI, unlicensed);
         Assert.True(ai.IsAvailable);
