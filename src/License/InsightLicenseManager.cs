@@ -44,7 +44,7 @@ public class InsightLicenseManager
         var result = await _activation.VerifyOrHeartbeatAsync(license.Key, ct).ConfigureAwait(false);
         if (!result.IsSuccess)
         {
-            CurrentLicense = new LicenseInfo { ProductCode = _productCode, Key = license.Key, Email = license.Email };
+            CurrentLicense = Unverified(license.Key, license.Email);
             return result;
         }
 
@@ -87,8 +87,12 @@ public class InsightLicenseManager
         var cached = _activation?.CachedActivation;
         if (cached != null && cached.LicenseKey == stored.Key && DeviceActivationCache.IsWithinGrace(cached))
             return Verified(stored.Key, stored.Email, cached.Plan, cached.ExpiresAt);
-        return new LicenseInfo { ProductCode = _productCode, Key = stored.Key, Email = stored.Email ?? "" };
+        return Unverified(stored.Key, stored.Email);
     }
+
+    /// <summary>登録済みキーの未照合の状態（Free・無効）。</summary>
+    private LicenseInfo Unverified(string key, string? email)
+        => new() { ProductCode = _productCode, Key = key, Email = email ?? "" };
 
     private LicenseInfo Verified(string key, string? email, string? plan, DateTime? expiresAt) => new()
     {
