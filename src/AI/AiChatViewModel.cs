@@ -652,6 +652,9 @@ public class AiChatViewModel : AiPanelViewModelBase, IDisposable
         if (IsImageMode)
         {
             await ExecuteImagePromptAsync(prompt);
+            // As in the text path, a loaded preset or user prompt applies to one run only.
+            _loadedPreset = null;
+            _loadedUserPrompt = null;
             return;
         }
 

@@ -134,22 +134,21 @@ public static class DocumentCompressor
         sb.Append("サンプル:\n");
         // Head takes up to 5 rows. The tail starts at the later of the head end and Count - 3, so
         // the two never overlap. With 20 rows, rows 1-5 and 18-20 are printed and 12 are marked as
-        // omitted. With 7 rows, tailStart is 5 and rows 6-7 follow with "2 omitted".
+        // omitted. With 7 rows, tailStart is 5 and rows 6-7 follow with no omission marker.
         var head = Math.Min(HeadSampleRows, rows.Count);
         var tailStart = Math.Max(head, rows.Count - TailSampleRows);
         for (int i = 0; i < head; i++)
         {
             AppendRow(sb, rows[i], i + 1);
         }
-        // When there are 8 rows or fewer, every row is already in the head or no gap exists, so
-        // nothing more is printed.
+        // The omission marker is printed only when a gap exists (more than 8 rows).
         if (tailStart > head)
         {
             sb.Append("  ... (中間 ").Append(tailStart - head).Append(" 行省略) ...\n");
-            for (int i = tailStart; i < rows.Count; i++)
-            {
-                AppendRow(sb, rows[i], i + 1);
-            }
+        }
+        for (int i = tailStart; i < rows.Count; i++)
+        {
+            AppendRow(sb, rows[i], i + 1);
         }
         return sb.ToString();
     }

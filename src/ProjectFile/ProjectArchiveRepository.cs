@@ -508,6 +508,14 @@ public class ProjectArchiveRepository : IProjectArchiveRepository
                         rootStream.Write(documentBytes, 0, documentBytes.Length);
                     }
                 }
+                // 共有パス（ルート）への書き込みは、プライマリファイルの per-file コピーにも反映する
+                else if (ReadManifestFromZip(zip).Files.FirstOrDefault(f => f.IsPrimary) is { } primaryFile)
+                {
+                    var primaryDocPath = $"files/{primaryFile.FileId}/{docFileName}";
+                    zip.GetEntry(primaryDocPath)?.Delete();
+                    using var primaryStream = zip.CreateEntry(primaryDocPath, CompressionLevel.SmallestSize).Open();
+                    primaryStream.Write(documentBytes, 0, documentBytes.Length);
+                }
 
                 return true;
             });
@@ -871,6 +879,9 @@ public class ProjectArchiveRepository : IProjectArchiveRepository
     /// <inheritdoc />
     public void RenameFileInProject(string fileId, string newFileName)
     {
+        if (!IsValidProjectFileName(newFileName))
+            throw new InvalidOperationException($"無効なファイル名: '{newFileName}'。'.' や '~' で始まるファイル、またはプロジェクトファイルは指定できません。");
+
         lock (_lock)
         {
             if (_archivePath == null || !File.Exists(_archivePath))
@@ -909,6 +920,10 @@ public class ProjectArchiveRepository : IProjectArchiveRepository
 
             foreach (var invalidFile in invalidFiles)
                 manifest.Files.Remove(invalidFile);
+
+            // プライマリファイルを除外した場合、RemoveFile と同じく最初のファイルをプライマリに昇格
+            if (invalidFiles.Any(f => f.IsPrimary) && manifest.Files.Count > 0)
+                manifest.Files[0].IsPrimary = true;
 
             // Order を再採番
             for (var i = 0; i < manifest.Files.Count; i++)
@@ -1081,7 +1096,7 @@ public class ProjectArchiveRepository : IProjectArchiveRepository
     private static bool IsValidProjectFileName(string fileName)
     {
         // Rejects names starting with '.' or '~' and the project extensions themselves. These
-        // rules are shared by AddFile, GetAllFiles and CleanupInvalidFiles.
+        // rules are shared by AddFile, RenameFileInProject, GetAllFiles and CleanupInvalidFiles.
         if (string.IsNullOrWhiteSpace(fileName))
             return false;
 

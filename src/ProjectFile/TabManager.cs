@@ -84,7 +84,12 @@ namespace QuadeNo.ProjectFile
         public async Task<T> AddAndActivateTabAsync(T tab)
         {
             if (ActiveTab != null)
+            {
+                if (OnBeforeTabSwitch != null)
+                    await OnBeforeTabSwitch(ActiveTab);
+
                 ActiveTab.IsActive = false;
+            }
 
             Tabs.Add(tab);
             tab.IsActive = true;

@@ -573,6 +573,11 @@ namespace QuadeNo.TemplatePack
             catch
             {
                 this.Cursor = System.Windows.Input.Cursors.Arrow;
+                System.Windows.MessageBox.Show(
+                    L("削除に失敗しました。", "Removal failed."),
+                    L("エラー", "Error"),
+                    System.Windows.MessageBoxButton.OK,
+                    System.Windows.MessageBoxImage.Error);
             }
         }
 
@@ -603,6 +608,11 @@ namespace QuadeNo.TemplatePack
             catch
             {
                 this.Cursor = System.Windows.Input.Cursors.Arrow;
+                System.Windows.MessageBox.Show(
+                    L("更新に失敗しました。", "Update failed."),
+                    L("エラー", "Error"),
+                    System.Windows.MessageBoxButton.OK,
+                    System.Windows.MessageBoxImage.Error);
             }
         }
 

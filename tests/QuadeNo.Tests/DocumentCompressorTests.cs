@@ -28,6 +28,9 @@ public class DocumentCompressorTests
         Assert.Contains("(中間 12 行省略)", text);
         Assert.Contains("  row 18: r18 | ", text);
         Assert.DoesNotContain("row 6:", text);
+        var seven = CompressSpreadsheet("Seven", rows.Take(7).ToList(), 7, 2);
+        Assert.Contains("  row 7: r7 | ", seven);
+        Assert.DoesNotContain("省略", seven);
         Assert.Equal("[Empty] 空のシート\n", CompressSpreadsheet("Empty", [], 0, 0));
     }
 

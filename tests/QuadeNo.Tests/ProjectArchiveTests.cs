@@ -61,6 +61,9 @@ public class ProjectArchiveRepositoryTests
         Assert.Equal(s_doc1, await repo.GetDocumentAsync());
         await repo.UpdateDocumentAsync(s_doc2);
         Assert.Equal(s_doc2, await repo.GetDocumentAsync());
+        repo.SetFileContext("_primary");
+        Assert.Equal(s_doc2, await repo.GetDocumentAsync());
+        repo.SetFileContext(null);
 
         var version = Version(1, "v1");
         await repo.SaveVersionAsync(version, "{}");
@@ -100,10 +103,12 @@ public class ProjectArchiveRepositoryTests
         Assert.Equal([("f2", "second.xlsx", 0, true), ("f3", "renamed.xlsx", 1, false)],
             files.Select(f => (f.FileId, f.FileName, f.Order, f.IsPrimary)));
 
-        repo.RenameFileInProject("f3", "~temp.xlsx");
+        var manifest = await repo.ReadJsonEntryAsync<ArchiveManifest>("manifest.json");
+        manifest!.Files.Single(f => f.FileId == "f3").FileName = "~temp.xlsx";
+        await repo.WriteJsonEntryAsync("manifest.json", manifest);
         Assert.Single(repo.GetAllFiles());
         repo.CleanupInvalidFiles();
-        var manifest = await repo.ReadJsonEntryAsync<ArchiveManifest>("manifest.json");
+        manifest = await repo.ReadJsonEntryAsync<ArchiveManifest>("manifest.json");
         Assert.Equal(["f2"], manifest!.Files.Select(f => f.FileId));
     }
 
@@ -169,7 +174,7 @@ public class TabManagerTests
 
         Assert.Equal(
         [
-            "Opened >a.xlsx", "after a.xlsx", "Opened >b.xlsx", "after b.xlsx",
+            "Opened >a.xlsx", "after a.xlsx", "before a.xlsx", "Opened >b.xlsx", "after b.xlsx",
             "before b.xlsx", "Switched b.xlsx>a.xlsx", "after a.xlsx",
             "Closed b.xlsx>a.xlsx", "Closed a.xlsx>",
         ], log);

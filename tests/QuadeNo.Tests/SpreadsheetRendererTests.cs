@@ -17,8 +17,10 @@ public class SpreadsheetRendererTests
                 {
                     Name = "Sales",
                     Headers = ["Item", "Amount"],
-                    Rows = [["Apples", "1,200"], ["Pears", "300"], ["Plums", "n/a"]],
+                    Rows = [[new string('a', 80), "1,200"], ["Pears", "300"], ["Plums", "n/a"]],
                 },
+                new SimpleSheetData { Headers = ["A"] },
+                new SimpleSheetData { Name = "Sheet1", Headers = ["B"] },
             ],
         };
 
@@ -35,5 +37,7 @@ public class SpreadsheetRendererTests
         Assert.Equal("合計", sheet.Cell(8, 1).GetString());
         Assert.Equal("SUM(B5:B7)", sheet.Cell(8, 2).FormulaA1);
         Assert.Equal(1500, sheet.Cell(8, 2).Value.GetNumber());
+        Assert.Equal(50, sheet.Column(1).Width);
+        Assert.Equal(["Sales", "Sheet1", "Sheet1 (2)"], book.Worksheets.Select(w => w.Name));
     }
 }

@@ -127,7 +127,9 @@ public static class ArtifactParser
     private static string ExtractCodeBlocks(string text, Regex regex, ArtifactType type, string defaultTitle, List<ArtifactBlock> artifacts)
     {
         var matches = regex.Matches(text);
-        // Going backwards lets each Remove use indices from the original match set.
+        // Going backwards lets each Remove use indices from the original match set. Each block is
+        // inserted at the same position, so the artifacts keep document order.
+        var insertAt = artifacts.Count;
         for (int i = matches.Count - 1; i >= 0; i--)
         {
             var match = matches[i];
@@ -148,7 +150,7 @@ public static class ArtifactParser
                     title = h1Match.Groups[1].Value.Trim();
             }
 
-            artifacts.Add(new ArtifactBlock
+            artifacts.Insert(insertAt, new ArtifactBlock
             {
                 Type = type,
                 Title = title,

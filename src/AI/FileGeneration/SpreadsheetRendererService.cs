@@ -21,9 +21,11 @@ public static class SpreadsheetRendererService
 
         foreach (var sheetData in spec.Sheets)
         {
-            // Blank names all become "Sheet1", so two unnamed sheets collide; ClosedXML rejects
-            // duplicate sheet names.
-            var sheetName = string.IsNullOrWhiteSpace(sheetData.Name) ? "Sheet1" : sheetData.Name;
+            // Blank names become "Sheet1". ClosedXML rejects duplicate sheet names, so a name
+            // already in the workbook gets a " (2)", " (3)", ... suffix.
+            var baseName = string.IsNullOrWhiteSpace(sheetData.Name) ? "Sheet1" : sheetData.Name;
+            var sheetName = baseName;
+            for (int n = 2; workbook.Worksheets.Contains(sheetName); n++) sheetName = $"{baseName} ({n})";
             var worksheet = workbook.Worksheets.Add(sheetName);
 
             var colCount = sheetData.Headers.Count;
@@ -185,7 +187,7 @@ public static class SpreadsheetRendererService
             }
 
             // Column widths
-            worksheet.Columns(1, colCount).AdjustToContents(8, 50);
+            worksheet.Columns(1, colCount).AdjustToContents(8.0, 50.0);
             for (int col = 1; col <= colCount; col++)
             {
                 // Auto-fit allows 8 to 50; this raises any narrower column to 12.

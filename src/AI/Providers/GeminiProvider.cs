@@ -304,8 +304,10 @@ public sealed class GeminiProvider : IAiProvider
         // With no candidates, the result keeps only the token counts and no stop reason.
         if (candidates.GetArrayLength() == 0) return result;
 
-        var content = candidates[0].GetProperty("content");
-        var parts = content.GetProperty("parts");
+        // A candidate without content or parts (blocked output, token limit reached) is treated the
+        // same way.
+        if (!candidates[0].TryGetProperty("content", out var content) || !content.TryGetProperty("parts", out var parts))
+            return result;
         var hasToolCall = false;
 
         foreach (var part in parts.EnumerateArray())

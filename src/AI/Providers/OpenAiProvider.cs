@@ -342,8 +342,8 @@ public sealed class OpenAiProvider : IAiProvider
                 var argumentsStr = function.TryGetProperty("arguments", out var argsEl) ? argsEl.GetString() : "{}";
                 if (argumentsStr == null) argumentsStr = "{}";
                 // The arguments string must be valid JSON or Parse throws. The root is cloned
-                // because the JsonDocument is not disposed here and the element must outlive it.
-                var argsDoc = JsonDocument.Parse(argumentsStr);
+                // because the JsonDocument is disposed at the end of each iteration.
+                using var argsDoc = JsonDocument.Parse(argumentsStr);
 
                 result.Content.Add(new ContentBlock
                 {
