@@ -61,7 +61,7 @@ public class ProjectArchiveRepository : IProjectArchiveRepository
             // extension.
             var newArchivePath = Path.ChangeExtension(fullPath, projectExt);
 
-            // REQ-V3-021: パス経由でデータが混在しないよう、_archivePath 変更時に _activeFileId を確実にリセットする
+            // パス経由でデータが混在しないよう、_archivePath 変更時に _activeFileId を確実にリセットする
             // SetFileContext は SetFilePath の後に呼ばれるため、ここでの リセットは安全。
             if (!string.Equals(_archivePath, newArchivePath, StringComparison.OrdinalIgnoreCase))
             {
@@ -70,7 +70,7 @@ public class ProjectArchiveRepository : IProjectArchiveRepository
 
             _archivePath = newArchivePath;
 
-            // 既存ファイル開特： max ID を復元して新規保存時の重複を防止する
+            // 既存ファイルを開くとき： max ID を復元して新規保存時の重複を防止する
             if (File.Exists(_archivePath))
             {
                 try
@@ -493,7 +493,7 @@ public class ProjectArchiveRepository : IProjectArchiveRepository
                 stream.Write(documentBytes, 0, documentBytes.Length);
 
                 // [v2d/v2.1 per-file ドキュメント書き込み整合性]
-                // このファイルがプロジェクトのプライマリファイルである場合、後方互換性および外部エディタ参復のために
+                // このファイルがプロジェクトのプライマリファイルである場合、後方互換性および外部エディタ参照のために
                 // ZIPのルートフォルダ上の document.*（Excelブック等の実体）を同時に更新するように改善
                 if (!string.IsNullOrEmpty(_activeFileId))
                 {
@@ -731,7 +731,7 @@ public class ProjectArchiveRepository : IProjectArchiveRepository
                 if (manifest.FormatVersion < 2 || manifest.Files.Count == 0)
                     return [];
 
-                // v2d 後方互換：SethyFileName が保護プレフィックスを持つファイルを除外（v3: R24）
+                // v2d 後方互換：FileName が保護プレフィックスを持つファイルを除外
                 return manifest.Files
                     .Where(f => IsValidProjectFileName(f.FileName))
                     .OrderBy(f => f.Order)
@@ -756,7 +756,7 @@ public class ProjectArchiveRepository : IProjectArchiveRepository
     /// <inheritdoc />
     public void AddFile(string fileId, string fileName, byte[] documentBytes)
     {
-        // v2d 後方互換：保護ファイル名の絶縛チェック（v3: R24）
+        // v2d 後方互換：保護ファイル名の事前チェック
         if (!IsValidProjectFileName(fileName))
             throw new InvalidOperationException($"無効なファイル名: '{fileName}'。'.' や '~' で始まるファイル、またはプロジェクトファイルは追加できません。");
 
@@ -993,7 +993,7 @@ public class ProjectArchiveRepository : IProjectArchiveRepository
                 }
             }
 
-            File.Move(tempPath, _archivePath!, true); // 初期正期アーカイブは v2 なので _nextId は 1 に初期化
+            File.Move(tempPath, _archivePath!, true); // 初期アーカイブは v2 なので _nextId は 1 に初期化
             // A new archive has no versions, so numbering starts at 1.
             _nextId = 1;
         }
@@ -1015,7 +1015,7 @@ public class ProjectArchiveRepository : IProjectArchiveRepository
         var primaryId = Guid.NewGuid().ToString("N")[..8];
         var docFileName = GetDocumentFileName();
 
-        // 単一ファイルアーカイブを files/{primaryId}/ 配沿に変換
+        // 単一ファイルアーカイブを files/{primaryId}/ 配下に変換
         var fileEntry = new ManifestFileEntry
         {
             FileId = primaryId,
@@ -1033,7 +1033,7 @@ public class ProjectArchiveRepository : IProjectArchiveRepository
         {
             using var zip = ZipFile.Open(_archivePath!, ZipArchiveMode.Update);
 
-            // 既存エントリを新パス一配沿に移動
+            // 既存エントリを新パス配下に移動
             var rootEntries = zip.Entries
                 .Where(e => e.FullName.StartsWith("versions/", StringComparison.Ordinal)
                          && !e.FullName.StartsWith("files/", StringComparison.Ordinal))
@@ -1049,7 +1049,7 @@ public class ProjectArchiveRepository : IProjectArchiveRepository
                 src.CopyTo(dst);
             }
 
-            // 文書ファイルを新パス一配沿に移動
+            // 文書ファイルを新パス配下に移動
             var rootDocEntry = zip.GetEntry(docFileName);
             if (rootDocEntry != null)
             {
@@ -1091,7 +1091,7 @@ public class ProjectArchiveRepository : IProjectArchiveRepository
 
     /// <summary>
     /// プロジェクトのファイル名として有効かどうかを判定する。
-    /// v3 v2d 後方互換の保護プレフィックス・拡張子チェック（R24）
+    /// v2d 後方互換の保護プレフィックス・拡張子チェック
     /// </summary>
     private static bool IsValidProjectFileName(string fileName)
     {
