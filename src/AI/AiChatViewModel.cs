@@ -803,8 +803,8 @@ public class AiChatViewModel : AiPanelViewModelBase, IDisposable
         }
 
         // 成果物出力指令（#ARTIFACT記法）を常に付加
-        string langCode2 = lang == "EN" ? "en" : "ja";
-        string artifactExtension = ArtifactParser.GetSystemPromptExtension(langCode2);
+        string artifactLangCode = lang == "EN" ? "en" : "ja";
+        string artifactExtension = ArtifactParser.GetSystemPromptExtension(artifactLangCode);
         systemPrompt += "\n\n" + artifactExtension;
 
         // プリセットのsystemPromptExtensionを付加

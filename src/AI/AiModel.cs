@@ -93,8 +93,8 @@ public sealed class AiModel
     {
         // Both products are summed before one division, keeping decimal precision: 1,000 input
         // tokens at 3 and 500 output at 15 per 1M give (3,000 + 7,500) / 1,000,000 = 0.0105.
-        return ((decimal)inputTokens * InputCostPer1M +
-                (decimal)outputTokens * OutputCostPer1M) / 1_000_000m;
+        return (inputTokens * InputCostPer1M +
+                outputTokens * OutputCostPer1M) / 1_000_000m;
     }
 
     /// <summary>

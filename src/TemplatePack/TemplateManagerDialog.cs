@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using Microsoft.Win32;
 using QuadeNo.Theme;
-using QuadeNo.TemplatePack;
 
 namespace QuadeNo.TemplatePack
 {
@@ -226,11 +225,11 @@ namespace QuadeNo.TemplatePack
 
             var installed = _manager.GetInstalledManifests(type);
             var available = _manager.GetAvailablePacks(type);
-            // Only the Id in the second item of each updatable entry is used here. Putting the Ids
+            // Only the Id of each updatable entry's latest manifest is used here. Putting the Ids
             // in a set keeps the check for each installed row a constant-time lookup. The list
             // covers packs of every kind, but only Ids of this tab's installed packs are ever
             // looked up.
-            var updatableIds = _manager.GetUpdatablePacks().Select(u => u.Item2.Id).ToHashSet();
+            var updatableIds = _manager.GetUpdatablePacks().Select(u => u.Latest.Id).ToHashSet();
 
             // インストール済み
             panel.Children.Add(CreateSectionHeader(L("インストール済み", "Installed"), installed.Count));
@@ -427,7 +426,7 @@ namespace QuadeNo.TemplatePack
 
             // Maps each history action to a label and colour. Any action value not listed falls
             // back to "?" in the muted brush.
-            var iconText = entry.Action switch
+            var actionLabel = entry.Action switch
             {
                 PackAction.Install => (text: L("インストール", "Install"), brush: _theme.SuccessBrush),
                 PackAction.Uninstall => (text: L("削除", "Remove"), brush: _theme.ErrorBrush),
@@ -439,10 +438,10 @@ namespace QuadeNo.TemplatePack
 
             var actionText = new TextBlock
             {
-                Text = iconText.text,
+                Text = actionLabel.text,
                 FontSize = 11,
                 FontWeight = FontWeights.SemiBold,
-                Foreground = iconText.brush,
+                Foreground = actionLabel.brush,
                 VerticalAlignment = VerticalAlignment.Center,
                 Width = 80
             };

@@ -126,7 +126,7 @@ public sealed class OpenAiProvider : IAiProvider
     private static object ConvertMessageToOpenAi(object msg)
     {
         if (msg is not Dictionary<string, object> dict) return msg;
-        if (!dict.TryGetValue("role", out var r2) || r2 is not string roleStr) return msg;
+        if (!dict.TryGetValue("role", out var roleObj) || roleObj is not string roleStr) return msg;
 
         // Converts a block-style assistant message (text plus tool_use blocks) into one OpenAI
         // message with content and tool_calls. With no tool_use block the message falls through
@@ -140,11 +140,8 @@ public sealed class OpenAiProvider : IAiProvider
 
                 foreach (var block in blocks)
                 {
-                    if (block is not Dictionary<string, object>)
+                    if (block is not Dictionary<string, object> b)
                         continue;
-                    // Only Dictionary<string, object> blocks get here, so the cast always succeeds
-                    // and the ToDictionary branch never runs.
-                    var b = block as IDictionary<string, object> ?? ((IDictionary<string, object>)block).ToDictionary(k => k.Key, k => k.Value);
                     if (b.TryGetValue("type", out var typeObj) &&
                         typeObj is string typeStr)
                     {
@@ -187,16 +184,15 @@ public sealed class OpenAiProvider : IAiProvider
         // Each tool_result block becomes its own "tool" role message keyed by tool_call_id. Other
         // block types in the same user message are discarded when at least one tool_result is
         // present.
-        if (roleStr == "user" && dict.TryGetValue("content", out var c2))
+        if (roleStr == "user" && dict.TryGetValue("content", out var userContent))
         {
-            if (c2 is IEnumerable<object> blocks)
+            if (userContent is IEnumerable<object> blocks)
             {
                 var result = new List<Dictionary<string, object>>();
                 foreach (var block in blocks)
                 {
-                    if (block is not Dictionary<string, object> && block is not IDictionary<string, object>)
+                    if (block is not IDictionary<string, object> b)
                         continue;
-                    var b = block as IDictionary<string, object> ?? ((IDictionary<string, object>)block).ToDictionary(k => k.Key, k => k.Value);
                     if (b.TryGetValue("type", out var typeObj) &&
                         typeObj is string typeStr && typeStr == "tool_result")
                     {
@@ -312,7 +308,7 @@ public sealed class OpenAiProvider : IAiProvider
         if (root.TryGetProperty("usage", out var usage))
         {
             if (usage.TryGetProperty("prompt_tokens", out var pt)) result.InputTokens = pt.GetInt32();
-            if (usage.TryGetProperty("completion_tokens", out var ct2)) result.OutputTokens = ct2.GetInt32();
+            if (usage.TryGetProperty("completion_tokens", out var ct)) result.OutputTokens = ct.GetInt32();
         }
 
         var choices = root.GetProperty("choices");
