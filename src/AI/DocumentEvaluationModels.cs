@@ -58,7 +58,7 @@ public enum ImprovementPriority
 
 /// <summary>
 /// 評価基準の単一項目（LLM プロンプトで使用される次元）。
-/// ドキュメント形式ごとに <see cref="QuadeNo.AI.DocumentEvaluationPresets"/> で
+/// ドキュメント形式ごとに <see cref="DocumentEvaluationService"/> で
 /// 推奨次元セットと重みが定義される。
 /// </summary>
 public class EvaluationDimension
@@ -137,7 +137,7 @@ public class ImprovementSuggestion
 }
 
 /// <summary>
-/// LLM が返す評価の Raw JSON。<see cref="DocumentEvaluator.EvaluateAsync"/> がパースして
+/// LLM が返す評価の Raw JSON。<see cref="DocumentEvaluationService.ParseResult"/> がパースして
 /// <see cref="DocumentEvaluationResult"/> に変換する。
 /// </summary>
 public class EvaluationRawResponse
@@ -183,7 +183,7 @@ public class DocumentEvaluationResult
     public DateTime EvaluatedAt { get; set; } = DateTime.Now;
 }
 
-/// <summary>文書形式ごとの評価プリセット。<see cref="QuadeNo.AI.DocumentEvaluationPresets"/> で生成する。</summary>
+/// <summary>文書形式ごとの評価プリセット。<see cref="DocumentEvaluationService"/> で定義する。</summary>
 public class EvaluationPreset
 {
     /// <summary>プリセットの一意 ID（word / excel / powerpoint / pdf / text）。</summary>
@@ -227,7 +227,7 @@ public class EvaluationPreset
 }
 
 /// <summary>
-/// <see cref="DocumentEvaluator.EvaluateAsync"/> に渡すリクエストオプション。
+/// <see cref="DocumentEvaluationService.BuildPrompt"/> に渡すリクエストオプション。
 /// </summary>
 public class EvaluationRequestOptions
 {

@@ -1,10 +1,10 @@
 namespace QuadeNo.UI;
 
 /// <summary>
-/// ユーザーマニュアル 2026-04-17: HelpWindow が参照する WebBrowser 共通 CSS。
+/// HelpWindow が参照する WebBrowser 共通 CSS。
 /// テーマ切替に対応できるよう静的クラスとして切り出し。
 ///
-/// v2.0 (2026-04-27) ヘルプページ刷新で以下を追加:
+/// ヘルプページ用の主なクラス:
 ///   - .section-lead（H2 直下のリード文）
 ///   - .hero（index.html 表紙の背景付きボックス）
 ///   - .feature-grid + .feature-card（プラン比較・機能カードの 2 カラム）
@@ -18,10 +18,10 @@ public static class HelpStyles
     /// </summary>
     public enum Theme
     {
-        /// <summary>案 β: アイボリー + ゴールド（デフォルト）。</summary>
+        /// <summary>アイボリー + ゴールド（デフォルト）。</summary>
         IvoryGold,
 
-        /// <summary>案 γ: クールブルー + スレート。</summary>
+        /// <summary>クールブルー + スレート。</summary>
         CoolBlueSlate,
     }
 
@@ -49,7 +49,7 @@ public static class HelpStyles
         switch (theme)
         {
             case Theme.CoolBlueSlate:
-                primaryColor = "#2563EB"; // 案 γ: 深いブルー
+                primaryColor = "#2563EB"; // 深いブルー
                 bgColor      = "#F8FAFC"; // クールライトグレー
                 textColor    = "#0F172A";
                 subTextColor = "#475569";
